@@ -187,12 +187,8 @@ namespace Melmedex.Study.SolutionController.Client
                         // controller starts.
                         const string webSocketUri = "";
                         HandleStartSolutionControllerEvent(webSocketUri, solverSettingsDataReference);
-                        // Only the first client in the list is resumed, which need not be the one
-                        // just created for this reference.
-                        if (_clients.Any())
-                        {
-                            _clients.First().ResumeCharts();
-                        }
+                        // Resumes the client just created for this reference.
+                        GetChartClient(solverSettingsDataReference)?.ResumeCharts();
                     }
 
                     break;

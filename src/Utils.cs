@@ -10,6 +10,8 @@ using Melmedex.Study.Core.Common.Charts;
 using Melmedex.Study.Core.ExtensionMethods;
 using Melmedex.Study.SolutionController.Client.Api;
 using Melmedex.Utilities;
+using Commands = Melmedex.Core.Commands;
+using Locale = Melmedex.Core.Locale;
 
 namespace Melmedex.Study.SolutionController.Client
 {

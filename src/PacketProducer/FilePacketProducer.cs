@@ -154,6 +154,8 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
 
         private void ProducerPackets()
         {
+            // Kept locally, because Stop sets the field to null.
+            var stopEvent = _stopEvent;
             var stopWatch = Stopwatch.StartNew();
             foreach (var timeStampedPacket in _timeStampedPackets)
             {
@@ -161,23 +163,22 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
                 // 1.5 s after replay begins.
                 while (stopWatch.ElapsedMilliseconds < timeStampedPacket.TimeStampMilliSeconds)
                 {
-                    if (_stopEvent.WaitOne(1))
+                    if (stopEvent.WaitOne(1))
                     {
-                        // A stop only ends the wait for the current packet; the loop then sends it
-                        // and continues with the next.
-                        break;
+                        // A stop ends the replay: neither this packet nor a later one is sent.
+                        return;
                     }
                 }
 
                 switch ((PacketType)timeStampedPacket.Packet.PacketType)
                 {
-                    case PacketType.InitialDataPacket:
+                    case PacketType.InitialData:
                         RaiseInitialDataPacketAvailable((InitialDataPacket)timeStampedPacket.Packet);
                         break;
-                    case PacketType.EventPacket:
+                    case PacketType.Event:
                         RaiseEventPacketAvailable((EventPacket)timeStampedPacket.Packet);
                         break;
-                    case PacketType.DataPacket:
+                    case PacketType.Data:
                         // Data packets are raised one at a time, each in its own single-item
                         // array.
                         RaiseDataPacketsAvailable(new[] { (DataPacket)timeStampedPacket.Packet });
