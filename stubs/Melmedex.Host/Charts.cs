@@ -38,8 +38,7 @@ namespace Melmedex.Charts
     public enum LogBases
     {
         Linear,
-        Natural,
-        Ten
+        Natural
     }
 
     public class AxisContinuous : IAxis

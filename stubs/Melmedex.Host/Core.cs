@@ -174,12 +174,10 @@ namespace Melmedex.Core.Events
         {
             Name = name;
             Topic = topic;
-            Source = source;
         }
 
         public string Name { get; }
         public string Topic { get; }
-        public string Source { get; }
 
         public void AddData(string key, object value) => _data[key] = value;
 
@@ -208,14 +206,12 @@ namespace Melmedex.Core.Events
         {
             Severity = severity;
             Headline = headline;
-            Subject = subject;
             Message = message;
             DataReference = dataReference;
         }
 
         public Messaging.MessageType Severity { get; }
         public string Headline { get; }
-        public string Subject { get; }
         public string Message { get; }
         public DataReference DataReference { get; }
     }
@@ -307,8 +303,6 @@ namespace Melmedex.Core.DataModel
         public static bool operator ==(DataReference left, DataReference right) => left?.Equals(right) ?? ReferenceEquals(right, null);
 
         public static bool operator !=(DataReference left, DataReference right) => !(left == right);
-
-        public override string ToString() => Identifier + " (" + Type + ")";
     }
 
     public class DataReferenceSet : Collection<DataReference>
