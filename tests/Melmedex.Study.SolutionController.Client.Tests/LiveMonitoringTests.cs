@@ -57,6 +57,14 @@ namespace Melmedex.Study.SolutionController.Client.Tests
         }
 
         [Fact]
+        public void WebSocket_RefusedConnection_EndsTheMonitoring()
+        {
+            Host.PublishStarted(Model.SolverSettings.Reference, $"ws://127.0.0.1:{_port}/");
+
+            WaitFor(() => Published("SolutionContollerTerminated"));
+        }
+
+        [Fact]
         public void Hub_FillsTheChartAndStoresItsDataForResume()
         {
             Start($"solver@http://127.0.0.1:{_port}/");
