@@ -73,7 +73,6 @@ namespace MonitorExample
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            process.OutputDataReceived += (sender, e) => { };
             process.BeginOutputReadLine();
             for (var attempt = 0; ; attempt++)
             {

@@ -66,7 +66,7 @@ namespace Melmedex.Core.Commands
     {
         public Project Project { get; set; }
 
-        public EventManager EventManager { get; set; } = EventManager.FrameworkInstance;
+        public EventManager EventManager { get; } = EventManager.FrameworkInstance;
     }
 
     public static class CurrentContext
