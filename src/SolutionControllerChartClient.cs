@@ -222,11 +222,11 @@ namespace Melmedex.Study.SolutionController.Client
                         }
                         if (i == 0)
                             if (row < xydataset.XData.Count && xydataset.XData[row].HasValue)
-                                lineFields.Add((double)xydataset.XData[row].Value);
+                                lineFields.Add(xydataset.XData[row].Value);
                             else
                                 lineFields.Add(string.Empty);
                         if (row < xydataset.YData.Count && xydataset.YData[row].HasValue)
-                            lineFields.Add((double)xydataset.YData[row].Value);
+                            lineFields.Add(xydataset.YData[row].Value);
                         else
                             lineFields.Add(string.Empty);
                     }

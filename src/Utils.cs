@@ -56,9 +56,7 @@ namespace Melmedex.Study.SolutionController.Client
 
             for (var index = 0; index < first.Count; index++)
             {
-                var collectionCheck = CollectionEquals(first[index], second[index]);
-
-                if (!collectionCheck)
+                if (!CollectionEquals(first[index], second[index]))
                 {
                     return false;
                 }

@@ -170,7 +170,7 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
                     }
                 }
 
-                switch ((PacketType)timeStampedPacket.Packet.PacketType)
+                switch (timeStampedPacket.Packet.PacketType)
                 {
                     case PacketType.InitialData:
                         RaiseInitialDataPacketAvailable((InitialDataPacket)timeStampedPacket.Packet);
