@@ -78,9 +78,9 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
             _packetProducer.DataPacketsAvailable += PacketProducer_DataPacketsAvailable;
             _packetProducer.EventPacketAvailable += PacketProducer_EventPacketAvailable;
 
-            // The timer is created disabled (-1, -1) and is armed only when the source producer
-            // raises Started.
-            _timer = new Timer(TimerCallback, null, -1, -1);
+            // The timer is created disabled and is armed only when the source producer raises
+            // Started.
+            _timer = new Timer(TimerCallback, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
         {
             _producerState = ProducerState.Stopped;
             // Disarms the timer so no further callbacks run after RaiseStopped.
-            _timer.Change(-1, -1);
+            _timer.Change(Timeout.Infinite, Timeout.Infinite);
             RaiseStopped();
         }
     }
