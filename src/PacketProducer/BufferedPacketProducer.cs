@@ -181,7 +181,7 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
             RaiseEventPacketAvailable(e.Packet);
         }
 
-        private void TimerCallback(object sender)
+        private void TimerCallback(object state)
         {
             // Sends at most MaxNumberOfDataPacketsOnEachSend per tick; for example with 3 per tick
             // and 500 ms delay, 10 queued packets go out over 4 ticks.

@@ -132,7 +132,7 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
 
             // LongRunning gives the replay its own thread, since it waits in 1 ms steps until the
             // last time stamp.
-            Task.Factory.StartNew(ProducerPackets, TaskCreationOptions.LongRunning);
+            Task.Factory.StartNew(ProducePackets, TaskCreationOptions.LongRunning);
             RaiseStarted();
         }
 
@@ -152,7 +152,7 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
             RaiseStopped();
         }
 
-        private void ProducerPackets()
+        private void ProducePackets()
         {
             // Kept locally, because Stop sets the field to null.
             var stopEvent = _stopEvent;
