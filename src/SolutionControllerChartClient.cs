@@ -29,7 +29,7 @@ namespace Melmedex.Study.SolutionController.Client
         private readonly Dictionary<string, int> _primaryTrackerIds;
         private readonly Dictionary<string, Dictionary<int, DataSetXY<double?, double?>>> _dataSetsCharts;
         private readonly Dictionary<int, List<List<DataPacketPair>>> _dataPacketBuffer;
-        private readonly Dictionary<int, List<TrackerInstance>> _trackerIntances;
+        private readonly Dictionary<int, List<TrackerInstance>> _trackerInstances;
         private bool _canUpdateChart;
 
         private readonly DataReference _solverSettingsDataReference;
@@ -63,7 +63,7 @@ namespace Melmedex.Study.SolutionController.Client
 
             _dataSetsCharts = new Dictionary<string, Dictionary<int, DataSetXY<double?, double?>>>();
             _dataPacketBuffer = new Dictionary<int, List<List<DataPacketPair>>>();
-            _trackerIntances = new Dictionary<int, List<TrackerInstance>>();
+            _trackerInstances = new Dictionary<int, List<TrackerInstance>>();
             _primaryTrackerIds = new Dictionary<string, int>();
 
             if (!string.IsNullOrEmpty(webSocketUri))
@@ -183,7 +183,7 @@ namespace Melmedex.Study.SolutionController.Client
         {
             // The file is created and truncated before the chart check. When no chart matches, an
             // empty file is left behind.
-            using (var w = new CsvWriter(filePath, false))
+            using (var writer = new CsvWriter(filePath, false))
             {
                 var chart = FilteredCharts().FirstOrDefault();
                 if (chart == null)
@@ -206,7 +206,7 @@ namespace Melmedex.Study.SolutionController.Client
                     }
                 }
 
-                w.WriteLineFields(headerLineFields);
+                writer.WriteLineFields(headerLineFields);
                 for (var row = 0; row < maxValues; row++)
                 {
                     var lineFields = new LineFields(chart.DataSetCount() + 1);
@@ -230,7 +230,7 @@ namespace Melmedex.Study.SolutionController.Client
                         else
                             lineFields.Add(string.Empty);
                     }
-                    w.WriteLineFields(lineFields);
+                    writer.WriteLineFields(lineFields);
                 }
             }
         }
@@ -295,16 +295,16 @@ namespace Melmedex.Study.SolutionController.Client
                     return;
                 foreach (var tracker in packet.TrackerInstances)
                 {
-                    if (!_trackerIntances.ContainsKey(packet.PrimaryTrackerId))
-                        _trackerIntances[packet.PrimaryTrackerId] = new List<TrackerInstance>();
-                    _trackerIntances[packet.PrimaryTrackerId].Add(tracker);
+                    if (!_trackerInstances.ContainsKey(packet.PrimaryTrackerId))
+                        _trackerInstances[packet.PrimaryTrackerId] = new List<TrackerInstance>();
+                    _trackerInstances[packet.PrimaryTrackerId].Add(tracker);
                 }
                 var sourceString = EventHelper.BuildSourceString(typeof(SolutionControllerHelpers), System.Reflection.MethodBase.GetCurrentMethod().Name);
                 var chartUpdateAvailableEvent = new StandardEvent("MonitorChartInitialDataPacketAvailable", null, sourceString);
                 chartUpdateAvailableEvent.AddData("InitialDataPacket", packet);
                 chartUpdateAvailableEvent.AddData("SolverSettingsDataReference", _solverSettingsDataReference);
-                var ep = CurrentContext.AsCommandContext?.EventManager ?? Melmedex.Core.Events.EventManager.FrameworkInstance;
-                ep.PublishAndWait(chartUpdateAvailableEvent);
+                var eventManager = CurrentContext.AsCommandContext?.EventManager ?? Melmedex.Core.Events.EventManager.FrameworkInstance;
+                eventManager.PublishAndWait(chartUpdateAvailableEvent);
                 return;
             }
             var initialDataPacketPrimaryTrackerId = packet.PrimaryTrackerId;
@@ -429,8 +429,8 @@ namespace Melmedex.Study.SolutionController.Client
                         continue;
                     // The left axis reads "Value" when any monitor of the chart has the
                     // Convergence category, and "Convergence" otherwise.
-                    var canIterateOverResults = monitorChart.Monitors.Any(monitor => monitor.Category == TrackerCategory.Convergence);
-                    chart.AxisLeft.Label = canIterateOverResults ? Message.Format("Value") : Message.Format("Convergence");
+                    var hasConvergenceMonitor = monitorChart.Monitors.Any(monitor => monitor.Category == TrackerCategory.Convergence);
+                    chart.AxisLeft.Label = hasConvergenceMonitor ? Message.Format("Value") : Message.Format("Convergence");
                     break;
                 }
             }
@@ -472,8 +472,8 @@ namespace Melmedex.Study.SolutionController.Client
                                     Melmedex.Core.Messaging.MessageType.INFORMATION,
                                     _solverSettingsDataReference
                                 );
-                                var ep = CurrentContext.AsCommandContext?.EventManager ?? Melmedex.Core.Events.EventManager.FrameworkInstance;
-                                ep.PublishAndWait(notification);
+                                var eventManager = CurrentContext.AsCommandContext?.EventManager ?? Melmedex.Core.Events.EventManager.FrameworkInstance;
+                                eventManager.PublishAndWait(notification);
                             }
                             break;
 
@@ -502,8 +502,8 @@ namespace Melmedex.Study.SolutionController.Client
                 var chartUpdateAvailableEvent = new StandardEvent("MonitorChartDataPacketsAvailable", null, sourceString);
                 chartUpdateAvailableEvent.AddData("DataPacket", packets);
                 chartUpdateAvailableEvent.AddData("SolverSettingsDataReference", _solverSettingsDataReference);
-                var ep = CurrentContext.AsCommandContext?.EventManager ?? Melmedex.Core.Events.EventManager.FrameworkInstance;
-                ep.PublishAndWait(chartUpdateAvailableEvent);
+                var eventManager = CurrentContext.AsCommandContext?.EventManager ?? Melmedex.Core.Events.EventManager.FrameworkInstance;
+                eventManager.PublishAndWait(chartUpdateAvailableEvent);
                 return;
             }
             // Data that arrives before any chart was initialized is discarded.
@@ -521,13 +521,13 @@ namespace Melmedex.Study.SolutionController.Client
                             var primaryTrackerId = _primaryTrackerIds[chart.ChartLabel];
                             // Every row must carry a value for each chart's primary tracker, which
                             // is the x coordinate. Otherwise the method throws.
-                            var datapacketPair = dataPacketList.FirstOrDefault(d => d.Id == primaryTrackerId);
-                            if (datapacketPair == null)
+                            var primaryDataPacketPair = dataPacketList.FirstOrDefault(d => d.Id == primaryTrackerId);
+                            if (primaryDataPacketPair == null)
                             {
                                 throw new InvalidOperationException("A Datapacket does not contain data for the primary Tracker");
                             }
 
-                            var primaryDataPacketValue = datapacketPair.Value;
+                            var primaryDataPacketValue = primaryDataPacketPair.Value;
                             foreach (var dataSet in _dataSetsCharts[chart.ChartLabel])
                             {
                                 if (dataSet.Key != primaryTrackerId)
@@ -535,10 +535,10 @@ namespace Melmedex.Study.SolutionController.Client
                                     // A row without a value for a tracker adds no point to that
                                     // data set. For example, a row {iteration 5, residual 1e-3}
                                     // adds (5, 1e-3) to the residual set only.
-                                    var datapPair = dataPacketList.FirstOrDefault(dataPacketPair => dataPacketPair.Id == dataSet.Key);
-                                    if (datapPair != null)
+                                    var dataSetPacketPair = dataPacketList.FirstOrDefault(dataPacketPair => dataPacketPair.Id == dataSet.Key);
+                                    if (dataSetPacketPair != null)
                                     {
-                                        dataSet.Value.Add(primaryDataPacketValue, datapPair.Value);
+                                        dataSet.Value.Add(primaryDataPacketValue, dataSetPacketPair.Value);
                                     }
                                 }
                             }
@@ -616,9 +616,9 @@ namespace Melmedex.Study.SolutionController.Client
         /// </summary>
         public IEnumerable<TrackerInstance> GetTrackerIntances(int primaryTrackerId)
         {
-            if (_trackerIntances.ContainsKey(primaryTrackerId))
+            if (_trackerInstances.ContainsKey(primaryTrackerId))
             {
-                return _trackerIntances[primaryTrackerId];
+                return _trackerInstances[primaryTrackerId];
             }
 
             return GetTrackerIntancesForAllCharts();
@@ -648,22 +648,22 @@ namespace Melmedex.Study.SolutionController.Client
                 _dataPacketBuffer.Remove(primaryTrackerId);
             }
 
-            if (_trackerIntances.ContainsKey(primaryTrackerId))
+            if (_trackerInstances.ContainsKey(primaryTrackerId))
             {
-                _trackerIntances.Remove(primaryTrackerId);
+                _trackerInstances.Remove(primaryTrackerId);
             }
         }
 
         internal void ClearAll()
         {
             _dataPacketBuffer.Clear();
-            _trackerIntances.Clear();
+            _trackerInstances.Clear();
         }
 
         public IEnumerable<TrackerInstance> GetTrackerIntancesForAllCharts()
         {
             var allTrackerInstances = new List<TrackerInstance>();
-            foreach (var chartPacket in _trackerIntances)
+            foreach (var chartPacket in _trackerInstances)
             {
                 allTrackerInstances.AddRange(chartPacket.Value);
             }
