@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 using Melmedex.SolutionMonitoring.ChartPackets;
 using Melmedex.Study.Addin.Core;
 using Melmedex.Study.SolutionController.Client.PacketProducer;
