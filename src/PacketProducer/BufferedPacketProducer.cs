@@ -8,8 +8,8 @@ using Melmedex.SolutionMonitoring.ChartPackets;
 namespace Melmedex.Study.SolutionController.Client.PacketProducer
 {
     /// <summary>
-    /// This producer provides delayed and buffered data packets. Other packets there will be send
-    /// as soon as they come. Packets a buffered and send with time intervals.
+    /// This producer provides delayed and buffered data packets. Other packets are sent as soon as
+    /// they come. Data packets are buffered and sent at time intervals.
     /// </summary>
     public class BufferedPacketProducer : PacketProducerBase
     {

@@ -137,7 +137,7 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
         }
 
         /// <summary>
-        /// Stops the thread providing all the packets and an initiate the Stop event.
+        /// Stops the thread providing all the packets and raises the Stopped event.
         /// </summary>
         public void Stop()
         {
