@@ -172,6 +172,12 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
             {
                 _dataPacketQueue.Enqueue(packet);
             }
+
+            // With no delay (-1) the timer does not repeat, so the queue is sent here at once.
+            while (DelayMsBetweenDataPackets == -1 && !_dataPacketQueue.IsEmpty)
+            {
+                TimerCallback(null);
+            }
         }
 
         private void PacketProducer_EventPacketAvailable(
@@ -216,7 +222,8 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
         private void Start()
         {
             _producerState = ProducerState.Running;
-            // With the default delay of -1 the callback runs once at start and never again.
+            // With no delay (-1) the callback runs once at start and never again; the source's
+            // handlers then send the queue.
             _timer.Change(0, DelayMsBetweenDataPackets);
             RaiseStarted();
         }
@@ -237,6 +244,13 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
             _packetProducer.InitialDataPacketAvailable -= PacketProducer_InitialDataPacketAvailable;
             _packetProducer.DataPacketsAvailable -= PacketProducer_DataPacketsAvailable;
             _packetProducer.EventPacketAvailable -= PacketProducer_EventPacketAvailable;
+
+            // With no delay (-1) no tick follows, so the rest of the queue is sent here and the
+            // last call stops.
+            while (DelayMsBetweenDataPackets == -1 && _producerState == ProducerState.Stopping)
+            {
+                TimerCallback(null);
+            }
         }
 
         private void Stop()

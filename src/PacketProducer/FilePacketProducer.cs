@@ -127,12 +127,14 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
         /// </summary>
         public void Start()
         {
-            // A fresh event on each Start, because Stop sets the field to null.
+            // A fresh event on each Start, because Stop sets the field to null. The replay gets it
+            // as an argument, so a Stop before the thread runs still reaches it.
             _stopEvent = new ManualResetEvent(false);
+            var stopEvent = _stopEvent;
 
             // LongRunning gives the replay its own thread, since it waits in 1 ms steps until the
             // last time stamp.
-            Task.Factory.StartNew(ProducePackets, TaskCreationOptions.LongRunning);
+            Task.Factory.StartNew(() => ProducePackets(stopEvent), TaskCreationOptions.LongRunning);
             RaiseStarted();
         }
 
@@ -152,10 +154,8 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
             RaiseStopped();
         }
 
-        private void ProducePackets()
+        private void ProducePackets(ManualResetEvent stopEvent)
         {
-            // Kept locally, because Stop sets the field to null.
-            var stopEvent = _stopEvent;
             var stopWatch = Stopwatch.StartNew();
             foreach (var timeStampedPacket in _timeStampedPackets)
             {
@@ -168,6 +168,12 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
                         // A stop ends the replay: neither this packet nor a later one is sent.
                         return;
                     }
+                }
+
+                // A Stop while earlier packets were handed on also ends the replay here.
+                if (stopEvent.WaitOne(0))
+                {
+                    return;
                 }
 
                 switch (timeStampedPacket.Packet.PacketType)
@@ -187,9 +193,12 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
             }
 
             stopWatch.Stop();
-            // Calling Stop at the end raises Stopped after the last packet even when nobody called
-            // Stop.
-            Stop();
+            // Calling Stop at the end raises Stopped after the last packet when nobody called Stop
+            // yet.
+            if (!stopEvent.WaitOne(0))
+            {
+                Stop();
+            }
         }
     }
 }

@@ -83,6 +83,16 @@ namespace Melmedex.Study.SolutionController.Client.Tests
             Thread.Sleep(700);
 
             lock (log) Assert.Equal(new[] { "1", "stop" }, log);
+
+            // A Stop from a handler also holds back the packets that are already due.
+            var stoppedInHandler = new FilePacketProducer(Recording((0, Data(1)), (0, Data(2))));
+            var handlerLog = Watch(stoppedInHandler, new ManualResetEventSlim());
+            stoppedInHandler.DataPacketsAvailable += (s, e) => stoppedInHandler.Stop();
+
+            stoppedInHandler.Start();
+            Thread.Sleep(300);
+
+            lock (handlerLog) Assert.Equal(new[] { "1", "stop" }, handlerLog);
         }
 
         [Fact]
@@ -112,6 +122,21 @@ namespace Melmedex.Study.SolutionController.Client.Tests
             Assert.True(stopped.Wait(10000));
             // The event is handed on at once; data waits for the timer, and Stopped for the last batch.
             Assert.Equal(new[] { "event", "1 2", "3 4", "5", "stop" }, log);
+        }
+
+        [Fact]
+        public void BufferedPacketProducer_WithNoDelay_SendsDataAsItComes()
+        {
+            var source = new FilePacketProducer(Recording((50, Data(1)), (100, Data(2)),
+                (150, "{\"PacketType\":\"Event\",\"Events\":[{\"EventType\":\"Done\"}]}")));
+            var buffered = new BufferedPacketProducer(source);
+            var stopped = new ManualResetEventSlim();
+            var log = Watch(buffered, stopped);
+
+            source.Start();
+
+            Assert.True(stopped.Wait(10000));
+            Assert.Equal(new[] { "1", "2", "event", "stop" }, log);
         }
 
         [Fact]
