@@ -135,18 +135,17 @@ namespace Melmedex.Study.SolutionController.Client
                 }
             }
 
-            // With the range flag off, lastNPoints stays false. With it on, it starts true and is
-            // cleared only when the bound MonitorChart's XAxisRange is LastNPoints.
+            // lastNPoints is set only when the range flag is on and the bound MonitorChart's
+            // XAxisRange is LastNPoints.
             var lastNPoints = false;
             if (Features.Current.GetFeatureState("AIM.ChartLayoutAxisRangeandCSVExportControls").IsEnabled)
             {
-                lastNPoints = true;
                 var dr = Commands.CurrentContext.AsQueryContext.Project.GetDataReference(dataIdentifier);
                 if (dr.TryBind(out MonitorChart monitorChart))
                 {
                     if(monitorChart.XAxisRange == MonitorChart.XAxisRangeOptions.LastNPoints)
                     {
-                        lastNPoints = false;
+                        lastNPoints = true;
                     }
                 }
             }

@@ -39,9 +39,9 @@ namespace Melmedex.Study.SolutionController.Client.Tests
         }
 
         [Theory]
-        [InlineData(MonitorChart.XAxisRangeOptions.AllPoints, true)]
-        [InlineData(MonitorChart.XAxisRangeOptions.LastNPoints, false)]
-        public void CreateXYChart_WithRangeFeature_SetsLastNpointsUnlessTheMonitorChartAsksForIt(MonitorChart.XAxisRangeOptions range, bool expected)
+        [InlineData(MonitorChart.XAxisRangeOptions.AllPoints, false)]
+        [InlineData(MonitorChart.XAxisRangeOptions.LastNPoints, true)]
+        public void CreateXYChart_WithRangeFeature_SetsLastNpointsWhenTheMonitorChartAsksForIt(MonitorChart.XAxisRangeOptions range, bool expected)
         {
             Features.Current.SetFeatureState("AIM.ChartLayoutAxisRangeandCSVExportControls", true);
             Model.MonitorChart.XAxisRange = range;
