@@ -238,6 +238,8 @@ namespace Melmedex.Study.SolutionController.Client
         public void Dispose()
         {
             CloseWebSocketConnection();
+            // Disposing stops a started hub connection, so its callbacks end with the client.
+            _hubConnection?.Dispose();
         }
 
         public void CloseWebSocketConnection()

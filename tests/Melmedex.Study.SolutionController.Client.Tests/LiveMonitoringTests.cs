@@ -106,6 +106,18 @@ namespace Melmedex.Study.SolutionController.Client.Tests
             Assert.True(_solver.WaitForExit(30000));
         }
 
+        [Fact]
+        public void Dispose_StopsTheHubConnection()
+        {
+            Start($"solver@http://127.0.0.1:{_port}/");
+
+            Observer.GetChartClient(Model.SolverSettings.Reference).Dispose();
+            Thread.Sleep(1500);
+
+            // The recording's ten data packets span a second, so a client still connected stores them all.
+            Assert.True((Model.MonitorChart.ChartData?.DataPackets.Count ?? 0) < 10);
+        }
+
         public override void Dispose()
         {
             if (_solver != null && !_solver.HasExited)
