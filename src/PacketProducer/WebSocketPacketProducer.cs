@@ -9,11 +9,11 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
         /// <summary>
         /// Runs an action once on a thread-pool thread after a delay. The timer is created stopped
         /// and armed only after construction, so the callback cannot fire before the variable is
-        /// assigned.
+        /// assigned. The caller keeps the returned timer, so it is not collected before it fires.
         /// </summary>
         private static class OneShotTimer
         {
-            public static void RunAfter(TimeSpan delay, Action action)
+            public static System.Threading.Timer RunAfter(TimeSpan delay, Action action)
             {
                 var timer = new System.Threading.Timer(
                     state => { action.Invoke(); },
@@ -24,10 +24,12 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
                 // The period is Infinite, so the action runs only once. The delay is truncated to
                 // whole milliseconds, so 1.5 s becomes 1500.
                 timer.Change((long) delay.TotalMilliseconds, System.Threading.Timeout.Infinite);
+                return timer;
             }
         }
 
         private readonly WebSocket _webSocket;
+        private System.Threading.Timer _stopTimer;
 
         public WebSocketPacketProducer(string uri = "ws://localhost:8080/")
         {
@@ -98,7 +100,7 @@ namespace Melmedex.Study.SolutionController.Client.PacketProducer
                     // messages still in transit can arrive first. Stop then runs on a timer
                     // thread.
                     if (eventPacket.HasEndOfSimulationEventData())
-                        OneShotTimer.RunAfter(TimeSpan.FromSeconds(1), () => Stop());
+                        _stopTimer = OneShotTimer.RunAfter(TimeSpan.FromSeconds(1), () => Stop());
                     break;
             }
         }
