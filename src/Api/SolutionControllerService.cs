@@ -45,13 +45,13 @@ namespace Melmedex.Study.SolutionController.Client.Api
             }
 
         /// <summary>
-        /// Raises OnEnd right away. Once the socket closes, ConnectionDropped can raise OnEnd a
-        /// second time.
+        /// Raises OnEnd right away through ConnectionDropped, which detaches from the producer, so
+        /// the socket's close does not raise it a second time.
         /// </summary>
         public void Close()
             {
             _webSocketPacketProducer.Stop();
-            OnEnd(this, EventArgs.Empty);
+            ConnectionDropped(this, EventArgs.Empty);
             }
 
         void DataPacketsAvailable(object sender, PacketsAvailableEventArgs<DataPacket> e)
